@@ -123,8 +123,10 @@ public sealed class ApiClient
                 SessionExpired?.Invoke(this, EventArgs.Empty);
                 throw new SessionExpiredException(error?.Message ?? "Sessão expirada. Faça login novamente.");
             case HttpStatusCode.PaymentRequired:
-                // The server's Detail is used here, not Message; "?" stands in when it is absent.
-                throw new PaidOptionNotPurchasedException(error?.Detail ?? "?");
+                // The server's Message is the exception's message and its Detail names the option;
+                // "?" stands in when it is absent.
+                throw new PaidOptionNotPurchasedException(
+                    error?.Message ?? "Opção paga ainda não comprada.", error?.Detail ?? "?");
             case HttpStatusCode.TooManyRequests:
                 throw new QuotaExceededException(error?.Message ?? "Cota diária esgotada.");
             default:
