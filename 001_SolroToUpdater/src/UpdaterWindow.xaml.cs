@@ -159,14 +159,14 @@ public partial class UpdaterWindow : FluentWindow
             staging = Path.Combine(Path.GetTempPath(), "WelsaVia-update-" + Guid.NewGuid().ToString("N"));
             SafeZip.ExtractTo(package, staging);
 
-            // Files are installed with a backup under "Updater" and up to 10 retries for files
-            // that are still locked.
+            // Files under "Updater" are skipped, since this running updater cannot replace
+            // itself, and files that are still locked are retried up to 10 times.
             var files = await UpdateInstaller.InstallAsync(
                 staging,
                 target,
-                backupRoot: "Updater",
-                retryCount: 10,
-                progress: new Progress<string>(m => DetailText.Text = m));
+                skipFolder: "Updater",
+                retries: 10,
+                log: new Progress<string>(m => DetailText.Text = m));
 
             Step($"Versão {manifest.Version} instalada ({files.Count} arquivo(s)).");
             Progress.IsIndeterminate = false;
