@@ -3,6 +3,8 @@
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Documents;
 using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Navigation;
@@ -56,6 +58,9 @@ public class NavigationView : DockPanel
     public bool Navigate(Type pageType)
     {
         if (_pages?.GetPage(pageType) is not { } page) return false;
+        // A Frame does not pass inherited values on to its page, so the theme's text colour is bound.
+        if (page is Page shown)
+            shown.SetBinding(Page.ForegroundProperty, new Binding { Path = new PropertyPath(TextElement.ForegroundProperty), Source = this });
         if (!ReferenceEquals(_content.Content, page)) _content.Navigate(page);
         _menu.SelectedItem = MenuItems.OfType<NavigationViewItem>().FirstOrDefault(i => i.TargetPageType == pageType);
         return true;
@@ -129,7 +134,7 @@ public class InfoBar : Border
         _message.Text = Message;
         Background = new SolidColorBrush(Severity == InfoBarSeverity.Success
             ? Color.FromRgb(223, 246, 221) : Color.FromRgb(220, 234, 250));
-        System.Windows.Documents.TextElement.SetForeground(this, Brushes.Black);
+        TextElement.SetForeground(this, Brushes.Black);
         Visibility = IsOpen ? Visibility.Visible : Visibility.Collapsed;
     }
 }

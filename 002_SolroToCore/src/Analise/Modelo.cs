@@ -41,7 +41,7 @@ public sealed record AnaliseResposta(DadosColados Dados, FichaEcu Ficha);
 /// Uma solicitação (SC) de leitura de ECU que a gente ainda não atende. Toda ECU nova nasce da conversa com
 /// o dono do catálogo — esta é a unidade dessa conversa.
 /// </summary>
-public sealed record NovaSolicitacao(string Texto, string Email, string? Observacao, FichaEcu Ficha);
+public sealed record NovaSolicitacao(string Texto, string? Email, string? Observacao, FichaEcu? Ficha);
 
 /// <summary>Estados de uma solicitação no acompanhamento.</summary>
 public static class StatusSolicitacao

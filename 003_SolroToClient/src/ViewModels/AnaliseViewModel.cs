@@ -18,9 +18,6 @@ using WpfMedia = System.Windows.Media;
 
 namespace SolroTo.Client.ViewModels;
 
-/// <summary>Onde uma informação veio — para o usuário julgar se confia.</summary>
-public sealed record LinhaFicha(string Rotulo, string Valor, string Selo, string CorSelo);
-
 public sealed partial class AnaliseViewModel : ViewModelBase
 {
     private readonly AnaliseApi _api;
@@ -257,7 +254,7 @@ public sealed partial class AnaliseViewModel : ViewModelBase
         // The ticket carries the pasted text and the current result, which may be null if nothing
         // was analysed.
         await _api.SolicitarAsync(new NovaSolicitacao(
-            Colado: Texto.Trim(),
+            Texto: Texto.Trim(),
             Email: mail.Length > 0 ? mail : null,
             Observacao: Observacao.Trim().Length > 0 ? Observacao.Trim() : null,
             Ficha: Ficha));

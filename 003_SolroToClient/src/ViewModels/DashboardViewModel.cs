@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SolroTo.Client.Services;
 using SolroTo.Client.Views.Pages;
-using SolroTo.Client.Views.Windows;
 using SolroTo.Core.Api;
 using SolroTo.Core.Models;
 using Wpf.Ui;

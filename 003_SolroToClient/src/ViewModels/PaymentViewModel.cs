@@ -133,9 +133,9 @@ public sealed partial class PaymentViewModel : ViewModelBase
         }
 
         // Index 0 means Pix, and any other index means card.
-        var method = MethodIndex == 0 ? PaymentMethod.Pix : PaymentMethod.Card;
+        var method = MethodIndex == 0 ? PaymentMethod.Pix : PaymentMethod.CreditCard;
         string? cardToken = null;
-        if (method == PaymentMethod.Card)
+        if (method == PaymentMethod.CreditCard)
         {
             if (!TryParseExpiry(CardExpiry, out var month, out var year))
             {
@@ -156,7 +156,7 @@ public sealed partial class PaymentViewModel : ViewModelBase
             Purpose: _context.Purpose,
             Method: method,
             CpfCnpj: BrDocuments.Digits(CpfCnpj),
-            PlanId: SelectedPlan?.Id,
+            Plan: SelectedPlan?.Id,
             SessionId: _context.SessionId,
             OptionName: _context.OptionName,
             CardToken: cardToken,
@@ -170,7 +170,7 @@ public sealed partial class PaymentViewModel : ViewModelBase
 
         // Only a Pix response waiting for payment starts polling. A card result is settled by
         // Handle alone.
-        if (resp.Status == PaymentStatus.AwaitingPix && resp.PixPayload is not null)
+        if (resp.Status == PaymentStatus.Pending && resp.PixPayload is not null)
         {
             PixPayload = resp.PixPayload;
             PixQrCode = RenderQr(resp.PixPayload);
@@ -196,10 +196,10 @@ public sealed partial class PaymentViewModel : ViewModelBase
     private void Handle(PaymentResponse resp)
     {
         // Other statuses change nothing here, so the timer keeps running until the payment is
-        // approved, failed or cancelled.
+        // paid, failed or expired.
         switch (resp.Status)
         {
-            case PaymentStatus.Approved:
+            case PaymentStatus.Paid:
                 _poll.Stop();
                 IsWaiting = false;
                 IsPaid = true;
@@ -212,7 +212,7 @@ public sealed partial class PaymentViewModel : ViewModelBase
                 });
                 break;
             case PaymentStatus.Failed:
-            case PaymentStatus.Cancelled:
+            case PaymentStatus.Expired:
                 _poll.Stop();
                 IsWaiting = false;
                 StatusMessage = resp.Message ?? "Pagamento não aprovado.";

@@ -19,7 +19,7 @@ public sealed partial class SupportViewModel : ViewModelBase
 
     public ObservableCollection<TicketSummary> Tickets { get; } = new();
     public ObservableCollection<TicketMessage> Messages { get; } = new();
-    public IReadOnlyList<TicketType> TicketTypes { get; } = [TicketType.Problem, TicketType.Upgrade];
+    public IReadOnlyList<TicketType> TicketTypes { get; } = [TicketType.General, TicketType.EcuRequest];
 
     [ObservableProperty]
     private TicketSummary? _selected;
@@ -160,7 +160,7 @@ public sealed partial class SupportViewModel : ViewModelBase
         Messages.Clear();
         NewSubject = "";
         NewMessage = "";
-        NewType = TicketType.Problem;
+        NewType = TicketType.General;
     }
 
     [RelayCommand]
