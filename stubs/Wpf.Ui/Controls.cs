@@ -38,13 +38,14 @@ public class NavigationView : DockPanel
     private readonly ListBox _menu = new() { MinWidth = 200, BorderThickness = new Thickness(0) };
     private readonly Frame _content = new() { NavigationUIVisibility = NavigationUIVisibility.Hidden };
     private IPageService? _pages;
+    private bool _selecting;
 
     public NavigationView()
     {
         _menu.ItemsSource = MenuItems;
         _menu.SelectionChanged += (_, _) =>
         {
-            if (_menu.SelectedItem is NavigationViewItem { TargetPageType: { } type }) Navigate(type);
+            if (!_selecting && _menu.SelectedItem is NavigationViewItem { TargetPageType: { } type }) Navigate(type);
         };
         SetDock(_menu, Dock.Left);
         Children.Add(_menu);
@@ -61,8 +62,11 @@ public class NavigationView : DockPanel
         // A Frame does not pass inherited values on to its page, so the theme's text colour is bound.
         if (page is Page shown)
             shown.SetBinding(Page.ForegroundProperty, new Binding { Path = new PropertyPath(TextElement.ForegroundProperty), Source = this });
-        if (!ReferenceEquals(_content.Content, page)) _content.Navigate(page);
+        _content.Navigate(page);
+        // Marking the page's item must not navigate a second time.
+        _selecting = true;
         _menu.SelectedItem = MenuItems.OfType<NavigationViewItem>().FirstOrDefault(i => i.TargetPageType == pageType);
+        _selecting = false;
         return true;
     }
 }
