@@ -120,6 +120,7 @@ public class InfoBar : Border
         Padding = new Thickness(12);
         CornerRadius = new CornerRadius(4);
         Child = new StackPanel { Children = { _title, _message } };
+        TextElement.SetForeground(this, Brushes.Black);
         Refresh();
     }
 
@@ -138,7 +139,6 @@ public class InfoBar : Border
         _message.Text = Message;
         Background = new SolidColorBrush(Severity == InfoBarSeverity.Success
             ? Color.FromRgb(223, 246, 221) : Color.FromRgb(220, 234, 250));
-        TextElement.SetForeground(this, Brushes.Black);
         Visibility = IsOpen ? Visibility.Visible : Visibility.Collapsed;
     }
 }

@@ -26,7 +26,6 @@ public sealed partial class TuningViewModel : ViewModelBase
     }
 
     public ObservableCollection<OptionItem> Options { get; } = [];
-    public ObservableCollection<string> Warnings { get; } = [];
 
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(BuildCommand))]
     private TuningSession? _session;
@@ -50,9 +49,6 @@ public sealed partial class TuningViewModel : ViewModelBase
             Options.Clear();
             foreach (var option in session.Options)
                 Options.Add(new OptionItem(option));
-            Warnings.Clear();
-            foreach (var warning in session.Warnings ?? [])
-                Warnings.Add(warning);
         });
     }
 
