@@ -232,14 +232,15 @@ public partial class UpdaterWindow : FluentWindow
             }
         }
 
-        // The process name is the exe name without ".exe". Every matching process is killed
-        // together with its child processes.
+        // The process name is the exe name without ".exe". Every matching process is killed on
+        // its own: the updater runs inside the client's process tree, and .NET refuses to end a
+        // tree that holds the calling process.
         foreach (var p in Process.GetProcessesByName(Path.GetFileNameWithoutExtension(exe)))
         {
             using var proc = p;
             try
             {
-                proc.Kill(entireProcessTree: true);
+                proc.Kill();
                 await proc.WaitForExitAsync();
             }
             catch { /* morto por outro motivo */ }
