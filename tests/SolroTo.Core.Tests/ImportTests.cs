@@ -95,14 +95,17 @@ public class ImportTests
             Id = "amarok",
             Options = [new OptionDefinition { Name = "Stage1", Price = 100 }, new OptionDefinition { Name = "Stage2", Price = 200 }],
         };
+        // A definition whose options list is null passes Validate and still gets its ORI folder.
+        var bare = EcuDefinitionLoader.Parse("""{"id":"gol","fileSize":1,"identify":[{"address":0,"hexBytes":"01"}],"options":null}""");
         var meta = new VehicleMeta { Manufacturer = "Volkswagen", Model = "Amarok", Engine = "3.0", Software = "10SW123456", Prices = "Stage1=149,90|Stage2=x" };
 
         var result = BancoOrganizer.Organize([Row("ORI", "ori.bin", ""), Row("aceito", "stage1.bin", "Stage1"),
-            Row("aceito", "stage1-b.bin", "Stage1"), Row("recusado", "x.bin", "Stage2")], [def],
-            new Dictionary<string, VehicleMeta> { ["amarok"] = meta }, dest);
+            Row("aceito", "stage1-b.bin", "Stage1"), Row("recusado", "x.bin", "Stage2"), Row("ORI", "ori.bin", "") with { Variant = "gol" }],
+            [bare, def], new Dictionary<string, VehicleMeta> { ["amarok"] = meta }, dest);
 
         var folder = Path.Combine(dest, "Volkswagen", "Amarok 3.0", "10SW123456");
-        Assert.Equal((1, 2, folder), (result.Vehicles, result.Files, result.Folders[0]));
+        Assert.Equal((2, 3, folder), (result.Vehicles, result.Files, result.Folders[1]));
+        Assert.True(File.Exists(Path.Combine(dest, "A definir", "Modelo a definir", "GOL", "info.txt")));
         Assert.Equal(["info.txt", "ori.bin", "stage1.bin"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
         Assert.Equal([2], File.ReadAllBytes(Path.Combine(folder, "stage1.bin")));
         var info = BancoOrganizer.ReadInfo(folder)!;

@@ -66,7 +66,7 @@ public static partial class BancoOrganizer {
             // the first existing ori.bin.
             File.Copy(Path.Combine(ori.Folder, ori.File), Path.Combine(modelDir, "ori.bin"), false);
             files++;
-            foreach (var opt in def.Options) {
+            foreach (var opt in def.Options ?? []) {
                 // Only the first accepted row per variant and option is copied; further accepted
                 // files for the same option are ignored.
                 var report2 = report.FirstOrDefault(r => r.Variant == def.Id && r.Status == "aceito" && r.Option == opt.Name);
@@ -86,7 +86,7 @@ public static partial class BancoOrganizer {
             info.AppendLine($"ECU: {meta?.Ecu}");
             info.AppendLine($"Software: {meta?.Software}");
             info.AppendLine("# Preço de cada opção (0 = incluso no plano)");
-            foreach (var opt in def.Options)
+            foreach (var opt in def.Options ?? [])
                 info.AppendLine($"{opt.Name}: {prices.GetValueOrDefault(opt.Name, opt.Price).ToString("0.00", System.Globalization.CultureInfo.GetCultureInfo("pt-BR"))}");
             File.WriteAllText(Path.Combine(modelDir, InfoFileName), info.ToString(), new UTF8Encoding(true));
             folders.Add(modelDir);
