@@ -210,7 +210,12 @@ public sealed partial class PinoutViewModel : ViewModelBase
         {
             // The detail replaces the previous one before the connectors and steps are rebuilt, so
             // HasDetail and WarningsText are raised only after all of it is in place.
-            Detail = await _api.GetAsync(value.Id);
+            var detail = await _api.GetAsync(value.Id);
+            // A reply that comes back after another model was chosen is dropped, so it cannot
+            // replace that model's detail, connectors or images.
+            if (Selected is { } atual && atual.Id != value.Id)
+                return;
+            Detail = detail;
 
             Connectors.Clear();
             foreach (var c in Detail.Connectors)
@@ -231,7 +236,9 @@ public sealed partial class PinoutViewModel : ViewModelBase
             // Imagem de bancada: a primeira que não é de um conector (esses já caem na aba deles).
             var conectorImages = Detail.Connectors.Select(c => c.Image).Where(i => i is not null).ToHashSet();
             string? bench = Detail.Images.FirstOrDefault(i => !conectorImages.Contains(i));
-            BenchImage = bench is null ? null : await LoadImageAsync(Detail.Id, bench);
+            var imagem = bench is null ? null : await LoadImageAsync(Detail.Id, bench);
+            if (ReferenceEquals(Detail, detail))
+                BenchImage = imagem;
         });
     }
 

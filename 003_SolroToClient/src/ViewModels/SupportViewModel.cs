@@ -96,6 +96,10 @@ public sealed partial class SupportViewModel : ViewModelBase
     private async Task OpenAsync(string id)
     {
         var detail = await _support.GetTicketAsync(id);
+        // A reply for a ticket that is no longer selected is dropped, so it cannot replace the
+        // one chosen since.
+        if (Selected?.Id != id)
+            return;
         Detail = detail;
         Messages.Clear();
         foreach (var m in Detail.Messages)
@@ -110,12 +114,13 @@ public sealed partial class SupportViewModel : ViewModelBase
             return;
         try
         {
-            if (Detail is not null)
+            if (Detail is { } shown)
             {
-                var detail = await _support.GetTicketAsync(Detail.Id);
+                var detail = await _support.GetTicketAsync(shown.Id);
                 // Only the message count is compared, so a change that keeps the count is not
-                // redrawn until the ticket is reopened.
-                if (detail.Messages.Count != Messages.Count)
+                // redrawn until the ticket is reopened. A reply that comes back after another
+                // ticket was opened or a reply was sent is dropped, as it is older than Detail.
+                if (ReferenceEquals(Detail, shown) && detail.Messages.Count != Messages.Count)
                 {
                     Detail = detail;
                     Messages.Clear();
