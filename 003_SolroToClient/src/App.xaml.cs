@@ -96,14 +96,14 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Because this is async void, base.OnExit runs only after the host stop finishes or its
-    /// two-second limit expires.
+    /// Waits for the host stop (at most two seconds) before base.OnExit, since the dispatcher
+    /// shuts down once this returns and would drop an awaited continuation.
     /// </summary>
-    protected override async void OnExit(ExitEventArgs e)
+    protected override void OnExit(ExitEventArgs e)
     {
         if (_host is not null)
         {
-            await _host.StopAsync(TimeSpan.FromSeconds(2));
+            _host.StopAsync(TimeSpan.FromSeconds(2)).GetAwaiter().GetResult();
             _host.Dispose();
         }
         base.OnExit(e);

@@ -57,8 +57,12 @@ public sealed partial class OptionItem : ObservableObject
         if (!Available)
             IsSelected = false;
 
-        // Name, Description and Price have no change notification, so bindings only see their new
-        // values when they are read again.
+        // Name, Description and Price are raised here too, with the texts derived from the price.
+        OnPropertyChanged(nameof(Name));
+        OnPropertyChanged(nameof(Description));
+        OnPropertyChanged(nameof(Price));
+        OnPropertyChanged(nameof(IsPaid));
+        OnPropertyChanged(nameof(PriceText));
         OnPropertyChanged(nameof(NeedsPurchase));
         OnPropertyChanged(nameof(Available));
         OnPropertyChanged(nameof(Note));

@@ -255,7 +255,13 @@ public sealed partial class PinoutViewModel : ViewModelBase
             Pins.Add(new PinRow(p.Number, p.Function, p.WireColor, p.Signal, p.Notes, SignalBrush(p.Signal)));
 
         if (value.Image is { } img)
-            _ = RunAsync(async () => ConnectorImage = await LoadImageAsync(Detail.Id, img));
+            _ = RunAsync(async () =>
+            {
+                var imagem = await LoadImageAsync(Detail.Id, img);
+                // A download that ends after another connector was chosen is dropped.
+                if (SelectedConnector == value)
+                    ConnectorImage = imagem;
+            });
     }
 
     /// <summary>
